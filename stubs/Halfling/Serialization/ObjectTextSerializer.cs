@@ -31,8 +31,8 @@ namespace Halfling.Serialization.ObjectText
             String name = path.Substring(slash + 1);
             IOTGroupedNode old = group.LocalChildren[name];
             String text = value is List<String> list ? $"{name} = [{String.Join(", ", list.Select(OTFieldNode.Quote))}]" : $"{name} = {OTFieldNode.Quote((String)(Object)value)}";
-            if (old is OTGroupedFieldNode field && value is String)
-                field.Value = (String)(Object)value;
+            if (old is OTGroupedFieldNode field && value is String newValue)
+                field.Value = newValue;
             else if (old != null)
                 group.LocalChildren.Replace(old, text);
             else
