@@ -70,6 +70,7 @@ namespace CosmoteerModUpgrader
 
         static void CopyModFolder(ref String modPath, out String modFile)
         {
+            modPath = Path.TrimEndingDirectorySeparator(modPath);
             String modFolderName = Path.GetFileName(modPath);
             String modsPath = Path.GetDirectoryName(modPath);
 
@@ -140,7 +141,6 @@ namespace CosmoteerModUpgrader
             _Replace(@"Ships/Terran", @"ships/terran", false);
 
             _Replace(@"Effects/Particles/Misc", @"common_effects/particles", false);
-            _Replace(@"Effects/Particles/Explosions", @"common_effects/explosions", false);
             _Replace(@"Effects/Particles/Dead", @"crew/particles", false);
             _Replace(@"Effects/Particles/Fire", @"fire/particles", false);
 
@@ -266,7 +266,7 @@ namespace CosmoteerModUpgrader
             _Replace("Effects/Particles/Cannons/med_cannon_smoke.txt", "ships/terran/cannon_med/particles/cannon_smoke_med.txt", false);
             _Replace("Effects/Particles/Defenses/point_defense_shoot.png", "ships/terran/point_defense/particles/point_defense_shoot.png", false);
             _Replace("Effects/Particles/Defenses/point_defense_shoot.txt", "ships/terran/point_defense/particles/point_defense_shoot.txt", false);
-            _Replace("Effects/Particles/Defenses/point_defense_clink.png", "shots/pd_shot/particles/pd_shot_clink.txt", false);
+            _Replace("Effects/Particles/Defenses/point_defense_clink.png", "shots/pd_shot/particles/pd_shot_clink.png", false);
             _Replace("Effects/Particles/Electro/electro_bolt_discharge.png", "shots/electro_bolt/particles/electro_bolt_discharge.png", false);
             _Replace("Effects/Particles/Electro/electro_bolt_hit.png", "shots/electro_bolt/particles/electro_bolt_hit.png", false);
             _Replace("Effects/Particles/Electro/electro_bolt_shoot.png", "ships/terran/electro_bolter/particles/electro_bolter_shoot.png", false);
@@ -274,7 +274,7 @@ namespace CosmoteerModUpgrader
             _Replace("Effects/Particles/Electro/electro_bolt_flash.txt", "shots/electro_bolt/particles/electro_bolt_flash.txt", false);
             _Replace("Effects/Particles/Electro/electro_bolt_hit.txt", "shots/electro_bolt/particles/electro_bolt_hit.txt", false);
             _Replace("Effects/Particles/Electro/electro_bolt_hit_struct.txt", "shots/electro_bolt/particles/electro_bolt_hit_struct.txt", false);
-            _Replace("Effects/Particles/Electro/electro_bolt_shot_glow.txt", "shots/electro_bolt/particles/electro_bolt_show_glow.txt", false);
+            _Replace("Effects/Particles/Electro/electro_bolt_shot_glow.txt", "shots/electro_bolt/particles/electro_bolt_shot_glow.txt", false);
             _Replace("Effects/Particles/Electro/electro_bolt_sparks.txt", "shots/electro_bolt/particles/electro_bolt_sparks.txt", false);
             _Replace("Effects/Particles/Electro/electro_bolt_shoot.txt", "ships/terran/electro_bolter/particles/electro_bolter_shoot.txt", false);
             _Replace("Effects/Particles/Explosions/reactor_explode.png", "ships/terran/reactor_small/particles/reactor_explode.png", false);
@@ -282,18 +282,19 @@ namespace CosmoteerModUpgrader
             _Replace("Effects/Particles/Explosions/reactor_explode.txt", "ships/terran/reactor_small/particles/reactor_explode.txt", false);
             _Replace("Effects/Particles/Explosions/reactor_explode_flash.txt", "ships/terran/reactor_small/particles/reactor_explode_flash.txt", false);
             _Replace("Effects/Particles/Explosions/reactor_shockwave.txt", "ships/terran/reactor_small/particles/reactor_shockwave.txt", false);
+            _Replace(@"Effects/Particles/Explosions", @"common_effects/particles/explosions", false);
             _Replace("Effects/Particles/Lasers/ion_beam_emit_sparks.txt", "shots/ion_beam/particles/ion_beam_emit_sparks.txt", false);
             _Replace("Effects/Particles/Lasers/ion_beam_hit.png", "shots/ion_beam/particles/ion_beam_hit.png", false);
             _Replace("Effects/Particles/Lasers/ion_beam_hit.txt", "shots/ion_beam/particles/ion_beam_hit.txt", false);
             _Replace("Effects/Particles/Lasers/ion_beam_hit_flash.txt", "shots/ion_beam/particles/ion_beam_hit_flash.txt", false);
             _Replace("Effects/Particles/Lasers/ion_beam_hit_sparks.txt", "shots/ion_beam/particles/ion_beam_hit_sparks.txt", false);
             _Replace("Effects/Particles/Lasers/ion_beam_hit_struct.txt", "shots/ion_beam/particles/ion_beam_hit_struct.txt", false);
-            _Replace("Effects/Particles/Lasers/small_laser_flash.txt", "shots/laser_bolt/particles/small_laser_flash.txt", false);
-            _Replace("Effects/Particles/Lasers/small_laser_hit.png", "shots/laser_bolt/particles/small_laser_hit.png", false);
-            _Replace("Effects/Particles/Lasers/small_laser_hit.txt", "shots/laser_bolt/particles/small_laser_hit.txt", false);
-            _Replace("Effects/Particles/Lasers/small_laser_hit_struct.txt", "shots/laser_bolt/particles/small_laser_hit_struct.txt", false);
-            _Replace("Effects/Particles/Lasers/small_laser_shot_glow.txt", "shots/laser_bolt/particles/small_laser_shot_glow.txt", false);
-            _Replace("Effects/Particles/Lasers/small_laser_sparks.txt", "shots/laser_bolt/particles/small_laser_sparks.txt", false);
+            _Replace("Effects/Particles/Lasers/small_laser_flash.txt", "shots/laser_bolt/particles/laser_bolt_flash.txt", false);
+            _Replace("Effects/Particles/Lasers/small_laser_hit.png", "shots/laser_bolt/particles/laser_bolt_hit.png", false);
+            _Replace("Effects/Particles/Lasers/small_laser_hit.txt", "shots/laser_bolt/particles/laser_bolt_hit.txt", false);
+            _Replace("Effects/Particles/Lasers/small_laser_hit_struct.txt", "shots/laser_bolt/particles/laser_bolt_hit_struct.txt", false);
+            _Replace("Effects/Particles/Lasers/small_laser_shot_glow.txt", "shots/laser_bolt/particles/laser_bolt_glow.txt", false);
+            _Replace("Effects/Particles/Lasers/small_laser_sparks.txt", "shots/laser_bolt/particles/laser_bolt_sparks.txt", false);
             _Replace("Effects/Particles/Lasers/small_laser_shoot.txt", "ships/terran/laser_blaster/particles/laser_blaster_shoot.txt", false);
             _Replace("Effects/Particles/Lasers/small_laser_shoot.png", "ships/terran/laser_blaster/particles/laser_blaster_shoot.png", false);
             _Replace("Effects/Particles/Missiles/missile_flash.txt", "shots/missile/particles/missile_flash.txt", false);
@@ -784,7 +785,7 @@ namespace CosmoteerModUpgrader
                                     var toggleRefs = s_ots.ReadFromPath<List<String>>(indicatorNode, "Sources");
                                     int index = components.LocalChildren.IndexOf(componentNode);
                                     int indicatorIndex = indicatorsNode.LocalChildren.IndexOf(indicatorNode);
-                                    String name = $"{indicatorsNode.Name}Toggles{indicatorIndex}";
+                                    String name = $"{componentNode.Name}Toggles{indicatorIndex}";
                                     OTGroupedGroupNode multiToggleNode = (OTGroupedGroupNode)components.LocalChildren.Insert(index, $"{name}{{}}\n\t\t")[0];
                                     s_ots.WriteToPath(multiToggleNode, "Type", "MultiToggle");
                                     s_ots.WriteToPath(multiToggleNode, "Toggles", toggleRefs);
@@ -950,7 +951,7 @@ namespace CosmoteerModUpgrader
             if (partNode.LocalChildren.Contains("CrewUIStats"))
             {
                 OTGroupedGroupNode crewNode = (OTGroupedGroupNode)partNode.LocalChildren["CrewUIStats"];
-                OTGroupedGroupNode crewStatsNode = (OTGroupedGroupNode)components.LocalChildren.Insert(0, crewNode.GetBodyText() + "\n\t\t")[0];
+                OTGroupedGroupNode crewStatsNode = (OTGroupedGroupNode)components.LocalChildren.Insert(0, crewNode.GetDefiningText() + "\n\t\t")[0];
                 s_ots.WriteToPath(crewStatsNode, "Type", "UIStats");
                 s_ots.WriteToPath(crewStatsNode, "Stat", "Crew");
                 crewStatsNode.Format(OTFormatters.HumanReadable);
@@ -959,7 +960,7 @@ namespace CosmoteerModUpgrader
             if (partNode.LocalChildren.Contains("PowerUIStats"))
             {
                 OTGroupedGroupNode powerNode = (OTGroupedGroupNode)partNode.LocalChildren["PowerUIStats"];
-                OTGroupedGroupNode powerStatsNode = (OTGroupedGroupNode)components.LocalChildren.Insert(0, powerNode.GetBodyText() + "\n\t\t")[0];
+                OTGroupedGroupNode powerStatsNode = (OTGroupedGroupNode)components.LocalChildren.Insert(0, powerNode.GetDefiningText() + "\n\t\t")[0];
                 s_ots.WriteToPath(powerStatsNode, "Type", "UIStats");
                 s_ots.WriteToPath(powerStatsNode, "Stat", "Power");
                 powerStatsNode.Format(OTFormatters.HumanReadable);

@@ -41,6 +41,12 @@ namespace CosmoteerModUpgrader.Tests
             Assert.Contains("File = \"./Data/ships/terran/cannon_large/cannon_large.txt\"", text);
             Assert.Contains("Batteries = \"./Data/ships/terran/reactor_small/batteries3.png\"", text);
             Assert.Contains("Mine = \"Ships/Terran/big_cannon/big_cannon.txt\"", text);
+            // Particle files go where the /PARTICLES/ references are replaced to.
+            Assert.Contains("Glow = \"./Data/shots/electro_bolt/particles/electro_bolt_shot_glow.txt\"", text);
+            Assert.Contains("Clink = \"./Data/shots/pd_shot/particles/pd_shot_clink.png\"", text);
+            Assert.Contains("LaserGlow = \"./Data/shots/laser_bolt/particles/laser_bolt_glow.txt\"", text);
+            Assert.Contains("Reactor = \"./Data/ships/terran/reactor_small/particles/reactor_explode.txt\"", text);
+            Assert.Contains("Debris = \"./Data/common_effects/particles/explosions/struct_explode_debris.txt\"", text);
         }
 
         [Fact]

@@ -63,7 +63,7 @@ namespace Halfling.ObjectText
 
         public String GetDefiningText() => Name == null ? ValueText : Name + Mid + ValueText;
 
-        public String GetBodyText() => GetDefiningText();
+        public String GetBodyText() => ValueText;
 
         public void Format(OTFormatter formatter) => formatter.Layout(this);
 
