@@ -46,15 +46,15 @@ namespace CosmoteerModUpgrader
                 return;
             }
 
-            String combined = Path.Combine(path, "mod.txt");
-            if (!File.Exists(combined))
+            String modFile = Path.Combine(path, "mod.txt");
+            if (!File.Exists(modFile))
             {
                 Console.Error.WriteLine("That directory does not contain a mod.txt file.");
                 return;
             }
 
             // Copy the mod folder
-            CopyModFolder(ref path, out combined);
+            CopyModFolder(ref path, out modFile);
 
             Console.Write("Enter an ID that uniquely identifies you as the author of the mod, such as your name or username (this will prevent conflicts with other mods that happen to use the same part IDs): ");
             s_authorID = Console.ReadLine();
@@ -62,7 +62,7 @@ namespace CosmoteerModUpgrader
 
             s_modID = Console.ReadLine();
 
-            UpgradeMod(combined);
+            UpgradeMod(modFile);
 
             Console.WriteLine("Mod upgrade finished!");
 
@@ -75,19 +75,19 @@ namespace CosmoteerModUpgrader
             String modsPath = Path.GetDirectoryName(modPath);
 
             String folderName = modFolderName + "_upgraded";
-            String combined = Path.Combine(modsPath, folderName);
+            String upgradedPath = Path.Combine(modsPath, folderName);
 
-            if (Directory.Exists(combined))
+            if (Directory.Exists(upgradedPath))
             {
                 Console.WriteLine($"Deleting existing '{folderName}' directory...");
-                Directory.Delete(combined, true);
+                Directory.Delete(upgradedPath, true);
             }
 
-            Console.WriteLine($"Copying mod folder to '{combined}'...");
+            Console.WriteLine($"Copying mod folder to '{upgradedPath}'...");
             // Copy it so we don't overwrite the old mod files.
-            FileSystem.CopyDirectory(modPath, combined);
+            FileSystem.CopyDirectory(modPath, upgradedPath);
 
-            modPath = combined;
+            modPath = upgradedPath;
             modFile = Path.Combine(modPath, "mod.txt");
 
         }
@@ -116,17 +116,17 @@ namespace CosmoteerModUpgrader
 
             String fileText = File.ReadAllText(modFile);
 
-            void _Replace(String text, String withText, Boolean regex)
+            void _Replace(String text, String withText, Boolean isRegex)
             {
-                String regexText = regex ? text : Regex.Escape(text);
+                String regexText = isRegex ? text : Regex.Escape(text);
                 regexText = regexText.Replace("/", @"(?:/|\\)");
 
                 regexText = @"(\./Data/|\=\s*""?\<)" + regexText;
 
                 if (Char.IsLetterOrDigit(text[text.Length - 1]) || text[text.Length - 1] == '_')
                     regexText += @"\b";
-                Regex regex1 = new Regex(regexText, RegexOptions.IgnoreCase);
-                fileText = regex1.Replace(fileText, "$1" + withText);
+                Regex regex = new Regex(regexText, RegexOptions.IgnoreCase);
+                fileText = regex.Replace(fileText, "$1" + withText);
             }
             void _ReplacePart(String oldID, String newID)
             {
@@ -388,8 +388,8 @@ namespace CosmoteerModUpgrader
                     regexText = @"\b" + regexText;
                 if (Char.IsLetterOrDigit(text[text.Length - 1]) || text[text.Length - 1] == '_')
                     regexText += @"\b";
-                Regex regex1 = new Regex(regexText, RegexOptions.IgnoreCase);
-                fileText = regex1.Replace(fileText, withText);
+                Regex regex = new Regex(regexText, RegexOptions.IgnoreCase);
+                fileText = regex.Replace(fileText, withText);
             }
             void _ReplacePriorities(String oldPartName, String newClassName)
             {
@@ -864,8 +864,8 @@ namespace CosmoteerModUpgrader
             var factorWithString = s_ots.ReadOptionalFromPath<String>(componentNode, fieldName);
             if (factorWithString != null && s_ots.ReadFromPath<String>(components, $"{factorWithString}/Type") == "ArcShield")
             {
-                var effToUpgrade = s_ots.ReadFromPath<String>(components, $"{factorWithString}/DrainAmmoFrom");
-                s_ots.WriteToPath(componentNode, fieldName, effToUpgrade);
+                var drainAmmoFrom = s_ots.ReadFromPath<String>(components, $"{factorWithString}/DrainAmmoFrom");
+                s_ots.WriteToPath(componentNode, fieldName, drainAmmoFrom);
             }
         }
         static void DoOperationalUpgrade(OTGroupNode components)
@@ -973,26 +973,26 @@ namespace CosmoteerModUpgrader
             if (partNode.LocalChildren.Contains("BlueprintBlendSprites"))
             {
                 OTListNode spritesNode = (OTListNode)partNode.LocalChildren["BlueprintBlendSprites"];
-                Int32 num = 0;
+                Int32 spriteIndex = 0;
                 foreach (OTListedNode spriteNode in spritesNode)
                 {
                     String bodyText = ((OTGroupNode)spriteNode).GetBodyText().Trim();
-                    OTGroupedGroupNode sprite = (OTGroupedGroupNode)components.LocalChildren.Insert(num, $"BlueprintBlendSprite{num}\n\t\t{bodyText}\n\t\t")[0];
+                    OTGroupedGroupNode sprite = (OTGroupedGroupNode)components.LocalChildren.Insert(spriteIndex, $"BlueprintBlendSprite{spriteIndex}\n\t\t{bodyText}\n\t\t")[0];
                     s_ots.WriteToPath(sprite, "Type", "BlueprintBlendSprite");
-                    num++;
+                    spriteIndex++;
                 }
                 partNode.LocalChildren.Remove(spritesNode);
             }
             if (partNode.LocalChildren.Contains("BlueprintSprites"))
             {
                 OTListNode sprites = (OTListNode)partNode.LocalChildren["BlueprintSprites"];
-                Int32 num = 0;
+                Int32 spriteIndex = 0;
                 foreach (OTListedNode spriteNode in sprites)
                 {
                     String bpText = ((OTGroupNode)spriteNode).GetBodyText().Trim();
-                    OTGroupedGroupNode blueprintSprite = (OTGroupedGroupNode)components.LocalChildren.Insert(num, $"BlueprintSprite{num}\n\t\t{bpText}\n\t\t")[0];
+                    OTGroupedGroupNode blueprintSprite = (OTGroupedGroupNode)components.LocalChildren.Insert(spriteIndex, $"BlueprintSprite{spriteIndex}\n\t\t{bpText}\n\t\t")[0];
                     s_ots.WriteToPath(blueprintSprite, "Type", "BlueprintSprite");
-                    num++;
+                    spriteIndex++;
                 }
                 partNode.LocalChildren.Remove(sprites);
             }
