@@ -37,7 +37,7 @@ namespace CosmoteerModUpgrader
             else
             {
                 Console.Write("Enter the the path of the folder containing your mod's mod.txt file: ");
-                path = Console.ReadLine().Trim().Trim('\u0022').Trim();
+                path = Console.ReadLine().Trim().Trim('"').Trim();
             }
 
             if (!Directory.Exists(path))
